@@ -1,6 +1,5 @@
 using System;
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Audit;
 using Microsoft.SharePoint.Taxonomy;
 using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.WebPartPages;

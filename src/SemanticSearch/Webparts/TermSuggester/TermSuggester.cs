@@ -7,7 +7,6 @@ using Microsoft.SharePoint.Taxonomy;
 using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.WebPartPages;
-using Microsoft.SharePoint.Navigation;
 using System.Xml.Serialization;
 
 namespace SemanticSearch.TermSuggester

@@ -1534,7 +1534,7 @@ namespace SemanticSearch.Layouts
         }
 
 
-        [WebMethod]
+        [WebMethod(MessageName = "getTermNamesByIds")]
         public static string getTermNames(string termIds)
         {
             try
