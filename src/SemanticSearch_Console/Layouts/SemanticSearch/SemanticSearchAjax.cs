@@ -1495,7 +1495,8 @@ namespace SemanticSearch.Layouts
             //find all labels
             string prefLabel = relatedTerm.Labels.First(x => x.IsDefaultForLanguage).Value;
             string textPrefLabel = prefLabel;
-            textPrefLabel = Regex.Replace(textPrefLabel, pattern, "<span class=\"grasp_relatedterms_highlight\">$1</span>", RegexOptions.IgnoreCase);
+            if (pattern != "()")
+                textPrefLabel = Regex.Replace(textPrefLabel, pattern, "<span class=\"grasp_relatedterms_highlight\">$1</span>", RegexOptions.IgnoreCase);
 
 
             //Replace URL placeholders
