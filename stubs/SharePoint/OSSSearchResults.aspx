@@ -12,6 +12,7 @@
 <html>
 <head runat="server">
     <title>Search</title>
+    <link rel="icon" href="data:," />
     <SharePoint:CssLink runat="server" />
 </head>
 <body>

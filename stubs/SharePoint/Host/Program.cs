@@ -71,7 +71,10 @@ namespace SemanticSearchHost
                 {
                     if (header[0] == "Content-Length" || header[0] == "Transfer-Encoding")
                         continue;
-                    response.AddHeader(header[0], header[1]);
+                    if (header[0] == "Content-Type")
+                        response.ContentType = header[1].StartsWith("text/") && !header[1].Contains("charset") ? header[1] + "; charset=utf-8" : header[1];
+                    else
+                        response.AddHeader(header[0], header[1]);
                 }
                 response.OutputStream.Write(answer.Body, 0, answer.Body.Length);
             }
