@@ -33,13 +33,11 @@ namespace Microsoft.SharePoint.WebPartPages
     {
         public new string Width { get; set; }
 
-        public override ControlCollection Controls
+        /// <summary>The child controls exist from Init on, so that a tool part may update them.</summary>
+        protected override void OnInit(EventArgs e)
         {
-            get
-            {
-                EnsureChildControls();
-                return base.Controls;
-            }
+            base.OnInit(e);
+            EnsureChildControls();
         }
 
         public virtual ToolPart[] GetToolParts()

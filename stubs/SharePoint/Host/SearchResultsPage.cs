@@ -73,8 +73,6 @@ namespace SemanticSearchHost
                 return;
 
             WebPart part = mToolPane.SelectedWebPart;
-            // the web part's child controls come first: a tool part may update them (TermSuggester's does)
-            part.Controls.GetType();
             foreach (ToolPart toolPart in mToolPane.Controls.OfType<ToolPart>())
                 toolPart.ApplyChanges();
             lock (Settings)
