@@ -39,5 +39,6 @@ cp stubs/scripts/jquery.dynatree.js "$layouts/Scripts/dynatree/"
 
 if [ "$1" = "test" ]; then
     dotnet build tests/SemanticSearch.Tests.csproj -c Release -o build/tests -nologo -v q
-    mono build/tests-runner/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe build/tests/SemanticSearch.Tests.dll
+    packages=$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')
+    mono "$packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" build/tests/SemanticSearch.Tests.dll -parallel none -noshadow
 fi
