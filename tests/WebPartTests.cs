@@ -58,6 +58,11 @@ namespace SemanticSearch.Tests
             Assert.Contains(">Animals</option>", pane);
             Assert.Contains(">Things</option>", pane);
             Assert.Contains("__doPostBack", pane);
+
+            string storeB = mHost.Post("MatchingTerms", new Dictionary<string, string> { { "Termstore", "Store B" } }, false);
+            Assert.Contains("value=\"Store B\" selected=\"true\">Store B</option>", storeB);
+            Assert.Contains(">Colors</option>", storeB);
+            Assert.DoesNotContain(">Science</option>", storeB);
         }
 
         [Fact]

@@ -328,13 +328,13 @@ namespace SemanticSearch.MatchingTerms
 
                 foreach (Microsoft.SharePoint.Taxonomy.TermStore x in ts.TermStores)
                 {
-                    string selected = termstoreValue.Equals(x.Id.ToString()) ? "selected=\"true\"" : "";
+                    string selected = termstoreValue.Equals(x.Id.ToString()) || termstoreValue.Equals(x.Name) ? "selected=\"true\"" : "";
                     output.Write("<option name=\"" + SPEncode.HtmlEncode(x.Name) + "\" value=\"" + SPEncode.HtmlEncode(x.Name) + "\" " + selected + ">" + SPEncode.HtmlEncode(x.Name) + "</option>");
                 }
                 output.Write("</select>");
                 output.Write("</div>");
 
-                Microsoft.SharePoint.Taxonomy.TermStore termStoreContext = ts.TermStores.FirstOrDefault(x => x.Id.ToString().Equals(termstoreValue));
+                Microsoft.SharePoint.Taxonomy.TermStore termStoreContext = ts.TermStores.FirstOrDefault(x => x.Id.ToString().Equals(termstoreValue) || x.Name.Equals(termstoreValue));
                 if (termStoreContext == null)
                 {
                     termStoreContext = ts.TermStores[0];

@@ -281,7 +281,7 @@ namespace SemanticSearch.RelatedTerms
                 string selected;
                 foreach (TermStore x in session.TermStores)
                 {
-                    selected = termstoreValue.Equals(x.Id.ToString()) ? "selected=\"true\"" : "";
+                    selected = termstoreValue.Equals(x.Id.ToString()) || termstoreValue.Equals(x.Name) ? "selected=\"true\"" : "";
                     output.Write("<option name=\"" + Microsoft.SharePoint.Utilities.SPEncode.HtmlEncode(x.Name) + "\" value=\"" + Microsoft.SharePoint.Utilities.SPEncode.HtmlEncode(x.Name) + "\" " + selected + ">" + Microsoft.SharePoint.Utilities.SPEncode.HtmlEncode(x.Name) + "</option>");
                 }
                 output.Write("</select>");
@@ -289,7 +289,7 @@ namespace SemanticSearch.RelatedTerms
                 output.Write("</div>");
 
                 // ---- set selected termstore
-                TermStore selectedTermstore = session.TermStores.FirstOrDefault(x => x.Id.ToString().Equals(termstoreValue));
+                TermStore selectedTermstore = session.TermStores.FirstOrDefault(x => x.Id.ToString().Equals(termstoreValue) || x.Name.Equals(termstoreValue));
                 if (selectedTermstore == null)
                     selectedTermstore = session.TermStores[0];
 
