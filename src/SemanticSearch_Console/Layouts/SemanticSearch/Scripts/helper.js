@@ -65,3 +65,12 @@ SEMANTICSEARCH.refine = function (property, values, op) {
 SEMANTICSEARCH.termId = function (value) {
     return value.indexOf("|#") < 0 ? value : value.substring(value.indexOf("|#") + 2);
 };
+
+/* Searches for the page's query (k), and for what is typed into the part's input field on its button. */
+SEMANTICSEARCH.bindSearch = function ($, part, search) {
+    part.find("input[type=submit]").click(function (e) {
+        e.preventDefault();
+        search(part.find("input[type=text]").val());
+    });
+    search($.url().param("k"));
+};

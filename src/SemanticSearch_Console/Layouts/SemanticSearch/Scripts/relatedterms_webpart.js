@@ -16,11 +16,7 @@
                 }, function (html) { view.html(html); }, view[0]);
             }
 
-            part.find("input[type=submit]").click(function (e) {
-                e.preventDefault();
-                search(part.find(".grasp_relatedterms_input").val());
-            });
-            search($.url().param("k"));
+            SEMANTICSEARCH.bindSearch($, part, search);
         });
     });
 })(window.jquery_relatedterms);
