@@ -53,13 +53,11 @@ namespace Microsoft.Office.Server.Search.Query
     {
         public Location(string internalName, SearchServiceApplicationProxy proxy)
         {
-            InternalName = internalName;
             StartItem = 1;
             ItemsPerPage = 10;
             TotalResults = int.MaxValue;
         }
 
-        public string InternalName { get; private set; }
         public int TotalResults { get; set; }
         public int ItemsPerPage { get; set; }
         public int StartItem { get; set; }
@@ -128,7 +126,6 @@ namespace Microsoft.Office.Server.Search.Query
 
     public enum KnownTableTypes
     {
-        RelevantResults,
         RefinementResults
     }
 
@@ -176,7 +173,7 @@ namespace Microsoft.Office.Server.Search.Query
             {
                 case "id": return d.Id;
                 case "title": return d.Title;
-                case "url": case "path": return d.Url;
+                case "url": return d.Url;
                 case "owsmetadatafacetinfo":
                 case "owstaxidmetadataalltagsinfo":
                     return TaxonomyValue(d.Tags.Values.SelectMany(x => x));

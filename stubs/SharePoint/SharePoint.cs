@@ -39,7 +39,7 @@ namespace Microsoft.SharePoint
         public SPRegionalSettings RegionalSettings { get; private set; }
     }
 
-    public class SPSite : IDisposable
+    public class SPSite
     {
         public SPSite(string url)
         {
@@ -51,7 +51,6 @@ namespace Microsoft.SharePoint
         public string Url { get; private set; }
         public string ServerRelativeUrl { get; private set; }
         public SPWeb RootWeb { get; private set; }
-        public void Dispose() { }
     }
 
     public class SPWeb
