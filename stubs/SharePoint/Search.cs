@@ -75,9 +75,10 @@ namespace Microsoft.Office.Server.Search.Query
     {
         public string UserQuery { get; set; }
 
+        /// <summary>A location takes part when the query has anything to search for.</summary>
         public bool IsTriggered(LocationList locations)
         {
-            return true;
+            return locations.Count > 0 && !string.IsNullOrWhiteSpace(UserQuery);
         }
 
         /// <summary>One page of the matching documents of each location, with the requested properties.</summary>
