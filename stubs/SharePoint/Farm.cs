@@ -31,7 +31,7 @@ namespace Microsoft.SharePoint.StandIn
             doc.Load(path);
             XmlElement farm = doc.DocumentElement;
             SiteUrl = farm.GetAttribute("siteUrl").TrimEnd('/');
-            ServerRelativeUrl = new Uri(SiteUrl + "/").AbsolutePath.TrimEnd('/');
+            ServerRelativeUrl = "/" + new Uri(SiteUrl + "/").AbsolutePath.Trim('/');
             Language = uint.Parse(farm.GetAttribute("language"));
             LocaleId = uint.Parse(farm.GetAttribute("localeId"));
             UserName = farm.GetAttribute("user");

@@ -25,10 +25,12 @@ namespace SemanticSearchHost
             return null;
         }
 
-        public void LoadFarm(string path)
+        /// <summary>Loads the farm; returns its site's server-relative URL.</summary>
+        public string LoadFarm(string path)
         {
             Microsoft.SharePoint.StandIn.Farm.Load(path);
             Trace.Listeners.Add(new ConsoleTraceListener());
+            return Microsoft.SharePoint.StandIn.Farm.ServerRelativeUrl;
         }
 
         public HostResponse Process(string verb, string path, string query, string contentType, byte[] body)

@@ -1,5 +1,5 @@
 // Stand-in for SharePoint Server 2013: the host program. It serves the site folder through ASP.NET on 127.0.0.1,
-// with SPContext set up from the farm data file, and maps "<path>/_layouts/" to "/_layouts/" as SharePoint does.
+// with SPContext set up from the farm data file, and maps "<site path>/_layouts/" to "/_layouts/" as SharePoint does.
 // Usage: mono SemanticSearchHost.exe <site folder> <farm data file> <port>
 using System;
 using System.Collections.Generic;
@@ -21,7 +21,7 @@ namespace SemanticSearchHost
         {
             string site = Path.GetFullPath(args[0]);
             HostProxy proxy = (HostProxy)ApplicationHost.CreateApplicationHost(typeof(HostProxy), "/", site);
-            proxy.LoadFarm(Path.GetFullPath(args[1]));
+            string sitePath = proxy.LoadFarm(Path.GetFullPath(args[1])).TrimEnd('/');
 
             HttpListener listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:" + args[2] + "/");
@@ -30,19 +30,18 @@ namespace SemanticSearchHost
             while (true)
             {
                 HttpListenerContext context = listener.GetContext();
-                ThreadPool.QueueUserWorkItem(_ => Handle(context, site, proxy));
+                ThreadPool.QueueUserWorkItem(_ => Handle(context, site, sitePath, proxy));
             }
         }
 
-        private static void Handle(HttpListenerContext context, string site, HostProxy proxy)
+        private static void Handle(HttpListenerContext context, string site, string sitePath, HostProxy proxy)
         {
             HttpListenerResponse response = context.Response;
             try
             {
                 string path = context.Request.Url.AbsolutePath;
-                int layouts = path.IndexOf("/_layouts/", StringComparison.OrdinalIgnoreCase);
-                if (layouts > 0)
-                    path = path.Substring(layouts);
+                if (path.StartsWith(sitePath + "/_layouts/", StringComparison.OrdinalIgnoreCase))
+                    path = path.Substring(sitePath.Length);
                 if (path == "/")
                     path = "/_layouts/OSSSearchResults.aspx";
 
