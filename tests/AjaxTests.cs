@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Web;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -143,6 +144,24 @@ namespace SemanticSearch.Tests
             Assert.Contains(">Toys</a>", html);
             Assert.DoesNotContain("grasp_term_tree_view_apply_owstaxIdAnimal", html);
             Assert.Contains("<a id=\"grasp_term_tree_view_apply_owstaxIdPlayThing\">Anwenden</a>", html);
+        }
+
+        [Fact]
+        public void FacetTreeHtmlKeepsQuotesAndAmpersandsOfItsParametersAsText()
+        {
+            const string labels = "owstaxIdAnimal=Cats & \"Dogs\"|owstaxIdPlayThing=";
+            foreach (string proxy in new[] { "", Guid.NewGuid().ToString() })
+            {
+                string html = mHost.Call("getHTMLFacetTree", new
+                {
+                    searchstring = "dog", useDefaultConfiguration = "true", numOfResults = "200", accuracyIndex = "0", refinersUsed = "owstaxIdAnimal=DEFAULT",
+                    webpartWidth = "", refinerLabelsUsed = labels, extraQueryConstraints = "{searchboxquery}", showSelectedFacets = "False",
+                    locationInternalName = "LocalSearchIndex", searchProxyId = proxy, termstoreId = StoreA, expandTree = "True"
+                });
+                Assert.Equal(labels, HttpUtility.HtmlDecode(Regex.Match(html, "refinerLabelsUsed=\"([^\"]*)\"").Groups[1].Value));
+                if (proxy == "")
+                    Assert.Contains(">Cats &amp; &quot;Dogs&quot;</a>", html);
+            }
         }
 
         [Fact]

@@ -746,7 +746,7 @@ namespace SemanticSearch.Layouts
                 if (searchProxyId == "")
                 {
                     searchServiceApplicationProxy = (SearchServiceApplicationProxy)searchQueryAndSiteSettingsProxy.ApplicationProxies.FirstOrDefault();
-                    Logger.log("SemanticSearchAjax [getHTMLFacetTree] Message: the user has not specified a searchProxyId; using " + searchServiceApplicationProxy.DisplayName + "(" + searchServiceApplicationProxy.Id + ").");
+                    Logger.log("SemanticSearchAjax [getHTMLFacetTree] Message: the user has not specified a searchProxyId; using " + searchServiceApplicationProxy?.DisplayName + "(" + searchServiceApplicationProxy?.Id + ").");
                 }
                 else 
                 {
@@ -773,17 +773,17 @@ namespace SemanticSearch.Layouts
                     String unique_id_no_proxy = System.Guid.NewGuid().ToString();
                     return "<div class=\"grasp_tree_refiner grasp_refiner\" id=\"" + unique_id_no_proxy + "\">\r\n" +
                     "<span style=\"display:none;\" \r\n" +
-                    "useDefaultConfig=\"" + useDefaultConfiguration + "\" \r\n" +
-                    "numOfResults=\"" + numOfResults + "\" \r\n" +
-                    "accuracyIndex=\"" + accuracyIndex + "\"\r\n" +
-                    "refinersUsed=\"" + refinersUsed + "\"\r\n" +
-                    "refinerLabelsUsed=\"" + refinerLabelsUsed + "\"\r\n" +
+                    "useDefaultConfig=\"" + SecurityElement.Escape(useDefaultConfiguration) + "\" \r\n" +
+                    "numOfResults=\"" + SecurityElement.Escape(numOfResults) + "\" \r\n" +
+                    "accuracyIndex=\"" + SecurityElement.Escape(accuracyIndex) + "\"\r\n" +
+                    "refinersUsed=\"" + SecurityElement.Escape(refinersUsed) + "\"\r\n" +
+                    "refinerLabelsUsed=\"" + SecurityElement.Escape(refinerLabelsUsed) + "\"\r\n" +
                     "extraQueryConstraints=\"" + SecurityElement.Escape(extraQueryConstraints) + "\"\r\n" +
-                    "showSelectedFacets=\"" + showSelectedFacets + "\"\r\n" +
-                    "location = \"" + locationInternalName + "\"\r\n" +
-                    "termstoreId = \"" + termstoreId + "\"\r\n" +
-                    "searchProxyId = \"" + searchProxyId + "\"\r\n" +
-                    "expandtree = \"" + expandTree + "\">\r\n" + 
+                    "showSelectedFacets=\"" + SecurityElement.Escape(showSelectedFacets) + "\"\r\n" +
+                    "location = \"" + SecurityElement.Escape(locationInternalName) + "\"\r\n" +
+                    "termstoreId = \"" + SecurityElement.Escape(termstoreId) + "\"\r\n" +
+                    "searchProxyId = \"" + SecurityElement.Escape(searchProxyId) + "\"\r\n" +
+                    "expandtree = \"" + SecurityElement.Escape(expandTree) + "\">\r\n" + 
                     "{}</span></div>";
                 }
 
@@ -878,17 +878,17 @@ namespace SemanticSearch.Layouts
                         String unique_id_failed = System.Guid.NewGuid().ToString();
                         return "<div class=\"grasp_tree_refiner grasp_refiner\" id=\"" + unique_id_failed + "\">\r\n" +
                         "<span style=\"display:none;\" \r\n" +
-                        "useDefaultConfig=\"" + useDefaultConfiguration + "\" \r\n" +
-                        "numOfResults=\"" + numOfResults + "\" \r\n" +
-                        "accuracyIndex=\"" + accuracyIndex + "\"\r\n" +
-                        "refinersUsed=\"" + refinersUsed + "\"\r\n" +
-                        "refinerLabelsUsed=\"" + refinerLabelsUsed + "\"\r\n" +
+                        "useDefaultConfig=\"" + SecurityElement.Escape(useDefaultConfiguration) + "\" \r\n" +
+                        "numOfResults=\"" + SecurityElement.Escape(numOfResults) + "\" \r\n" +
+                        "accuracyIndex=\"" + SecurityElement.Escape(accuracyIndex) + "\"\r\n" +
+                        "refinersUsed=\"" + SecurityElement.Escape(refinersUsed) + "\"\r\n" +
+                        "refinerLabelsUsed=\"" + SecurityElement.Escape(refinerLabelsUsed) + "\"\r\n" +
                         "extraQueryConstraints=\"" + SecurityElement.Escape(extraQueryConstraints) + "\"\r\n" +
-                        "showSelectedFacets=\"" + showSelectedFacets + "\"\r\n" +
-                        "location = \"" + locationInternalName + "\"\r\n" +
-                        "termstoreId = \"" + termstoreId + "\"\r\n" +
-                        "searchProxyId = \"" + searchProxyId + "\"\r\n" +
-                        "expandtree = \"" + expandTree + "\">\r\n" +
+                        "showSelectedFacets=\"" + SecurityElement.Escape(showSelectedFacets) + "\"\r\n" +
+                        "location = \"" + SecurityElement.Escape(locationInternalName) + "\"\r\n" +
+                        "termstoreId = \"" + SecurityElement.Escape(termstoreId) + "\"\r\n" +
+                        "searchProxyId = \"" + SecurityElement.Escape(searchProxyId) + "\"\r\n" +
+                        "expandtree = \"" + SecurityElement.Escape(expandTree) + "\">\r\n" +
                         "{}</span></div>";
                     }
                     returnResults.Add(returnResult);
@@ -923,7 +923,7 @@ namespace SemanticSearch.Layouts
                         multiselect |= currentMultiSelect;
 
                         String multiselectButtons = "";
-                        if (multiselect)
+                        if (currentMultiSelect)
                         {
                             multiselectButtons += "<div class=\"grasp_term_tree_view_multiselect_buttons\">";
                             multiselectButtons += String.Format("<span><a id=\"grasp_term_tree_view_apply_{0}\">{1}</a></span>", x, apply_lang);
@@ -952,7 +952,7 @@ namespace SemanticSearch.Layouts
                         }
 
 
-                        String div_template = String.Format("<div><div><a class=\"ms-ref-refinername\" href=\"javascript: return;\">{1}</a></div><div class=\"grasp_term_tree_view_dynatree_{0} grasp_term_tree_view_dynatree\"></div>{2}</div>", x, title, multiselectButtons);
+                        String div_template = String.Format("<div><div><a class=\"ms-ref-refinername\" href=\"javascript: return;\">{1}</a></div><div class=\"grasp_term_tree_view_dynatree_{0} grasp_term_tree_view_dynatree\"></div>{2}</div>", x, SecurityElement.Escape(title), multiselectButtons);
 
                         return div_template;
                     }
@@ -977,21 +977,23 @@ namespace SemanticSearch.Layouts
                 String str_template = "<div class=\"grasp_tree_refiner grasp_refiner\" id=\"" + unique_id + "\">\r\n"+
                     "<span style=\"display:none;\" \r\n" +
                     "useDefaultConfig=\"" + useDefaultConfig + "\" \r\n" +
-                    "numOfResults=\"" + numOfResults + "\" \r\n" +
-                    "accuracyIndex=\"" + accuracyIndex + "\"\r\n" +
-                    "refinersUsed=\"" + refinersUsed + "\"\r\n" +
-                    "webpartWidth=\"" + webpartWidth + "\"\r\n" +
+                    "numOfResults=\"{4}\" \r\n" +
+                    "accuracyIndex=\"{5}\"\r\n" +
+                    "refinersUsed=\"{6}\"\r\n" +
+                    "webpartWidth=\"{7}\"\r\n" +
                     "multiselect=\"" + multiselect + "\"\r\n" +
-                    "refinerLabelsUsed=\"" + refinerLabelsUsed + "\"\r\n" +
-                    "location = \"" + locationInternalName + "\"\r\n" +
-                    "searchProxyId = \"" + searchProxyId + "\"\r\n" +
-                    "termstoreId = \"" + termstoreId + "\"\r\n" +
-                    "expandtree = \"" + expandTree + "\"\r\n" +
+                    "refinerLabelsUsed=\"{8}\"\r\n" +
+                    "location = \"{9}\"\r\n" +
+                    "searchProxyId = \"{10}\"\r\n" +
+                    "termstoreId = \"{11}\"\r\n" +
+                    "expandtree = \"{12}\"\r\n" +
                     "extraQueryConstraints=\"{3}\"\r\n" +
-                    "showSelectedFacets=\"" + showSelectedFacets + "\">{0}</span>{2}{1}</div>";
+                    "showSelectedFacets=\"{13}\">{0}</span>{2}{1}</div>";
                 String div_refiners = String.Join("", lstge);
 
-                String resultString = String.Format(str_template, sw.ToString(), div_refiners, dynatree_node_list, SecurityElement.Escape(extraQueryConstraints));
+                String resultString = String.Format(str_template, sw.ToString(), div_refiners, dynatree_node_list, SecurityElement.Escape(extraQueryConstraints),
+                    SecurityElement.Escape(numOfResults), SecurityElement.Escape(accuracyIndex), SecurityElement.Escape(refinersUsed), SecurityElement.Escape(webpartWidth), SecurityElement.Escape(refinerLabelsUsed),
+                    SecurityElement.Escape(locationInternalName), SecurityElement.Escape(searchProxyId), SecurityElement.Escape(termstoreId), SecurityElement.Escape(expandTree), SecurityElement.Escape(showSelectedFacets));
 
                 return resultString;
             }
@@ -1105,7 +1107,7 @@ namespace SemanticSearch.Layouts
                     if (searchTerms[i].Trim() == "")
                         continue;
 
-                    if (i > 0)
+                    if (pattern != "(")
                     {
                         pattern += "|";
                     }
@@ -1248,7 +1250,8 @@ namespace SemanticSearch.Layouts
                         foreach (String one in related)
                         {
                             Term relatedTerm = cur_term.TermStore.GetTerm(new Guid(one));                           
-                            related_terms.Add(relatedTerm);
+                            if (relatedTerm != null)
+                                related_terms.Add(relatedTerm);
                         }
 
                     }
@@ -1297,7 +1300,8 @@ namespace SemanticSearch.Layouts
                 foreach (String one in related)
                 {
                     Term relatedTerm = term.TermStore.GetTerm(new Guid(one));
-                    relatedTerms.Add(relatedTerm);
+                    if (relatedTerm != null)
+                        relatedTerms.Add(relatedTerm);
                 }
 
 
@@ -1407,7 +1411,8 @@ namespace SemanticSearch.Layouts
                     foreach (string one in relatedGuid)
                     {
                         Term curRelatedTerm = curTerm.TermStore.GetTerm(new Guid(one));
-                        tmpDict[curTerm].Add(curRelatedTerm);
+                        if (curRelatedTerm != null)
+                            tmpDict[curTerm].Add(curRelatedTerm);
                     }
                 }
 
@@ -1482,7 +1487,7 @@ namespace SemanticSearch.Layouts
                 if (searchTerms[i].Trim() == "")
                     continue;
 
-                if (i > 0)
+                if (pattern != "(")
                 {
                     pattern += "|";
                 }
@@ -1557,7 +1562,7 @@ namespace SemanticSearch.Layouts
                             continue;
 
                         Label cur_label = term.Labels.FirstOrDefault(x => x.Language == current_language);
-                        result.Add(term.Id.ToString(), (cur_label != null ? cur_label.Value : term.Name));
+                        result[term.Id.ToString()] = (cur_label != null ? cur_label.Value : term.Name);
                         break;
                     }
                 }
