@@ -16,14 +16,18 @@ using Xunit;
 
 namespace SemanticSearch.Tests
 {
-    /// <summary>Runs the host program on the built site with the tests' farm, and talks to it as a browser does.</summary>
+    /// <summary>Runs the host program on the built site with a farm data file (by default the tests' farm), and talks to it as a browser does.</summary>
     public class HostFixture : IDisposable
     {
         private readonly Process mHost;
         private readonly HttpClient mClient = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
         public readonly string Root;
 
-        public HostFixture()
+        public HostFixture() : this("tests/farm.xml")
+        {
+        }
+
+        protected HostFixture(string farm)
         {
             string repo = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(HostFixture).Assembly.Location), "..", ".."));
             TcpListener free = new TcpListener(IPAddress.Loopback, 0);
@@ -31,7 +35,7 @@ namespace SemanticSearch.Tests
             int port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
             Root = "http://127.0.0.1:" + port;
-            mHost = Process.Start(new ProcessStartInfo("mono", string.Join(" ", Path.Combine(repo, "site/bin/SemanticSearchHost.exe"), Path.Combine(repo, "site"), Path.Combine(repo, "tests/farm.xml"), port))
+            mHost = Process.Start(new ProcessStartInfo("mono", string.Join(" ", Path.Combine(repo, "site/bin/SemanticSearchHost.exe"), Path.Combine(repo, "site"), Path.Combine(repo, farm), port))
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true
@@ -52,6 +56,11 @@ namespace SemanticSearch.Tests
             HttpResponseMessage response = mClient.PostAsync(Root + "/sites/test/_layouts/15/SemanticSearch/SemanticSearchAjax.aspx/" + method, body).Result;
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             return (string)JObject.Parse(response.Content.ReadAsStringAsync().Result)["d"];
+        }
+
+        public HttpStatusCode Status(string path)
+        {
+            return mClient.GetAsync(Root + path).Result.StatusCode;
         }
 
         public string Page(string query)
@@ -107,6 +116,20 @@ namespace SemanticSearch.Tests
                     form[select.Groups[1].Value] = HttpUtility.HtmlDecode(chosen.Groups[1].Value);
             }
             return form;
+        }
+    }
+
+    public class RootSiteHostFixture : HostFixture
+    {
+        public RootSiteHostFixture() : base("tests/farm-root.xml")
+        {
+        }
+    }
+
+    public class NoTermStoreHostFixture : HostFixture
+    {
+        public NoTermStoreHostFixture() : base("tests/farm-nostore.xml")
+        {
         }
     }
 

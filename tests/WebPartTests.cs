@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Net;
 using System.Text.RegularExpressions;
 using System.Web;
 using Newtonsoft.Json.Linq;
@@ -46,6 +47,8 @@ namespace SemanticSearch.Tests
             int unset = html.IndexOf("window.jQuery = window.SEMS_SAVED_JQUERY[0]", script);
             Assert.True(jquery > 0 && jquery < noConflict && noConflict < set && set < script && script < unset);
             Assert.Contains("href=\"http://127.0.0.1:8080/sites/test/_layouts/15/SemanticSearch/Css/matchingterms_webpart.css\"", html);
+            foreach (Match include in Regex.Matches(html, "<script src=\"([^\"]+)\""))
+                Assert.Equal(HttpStatusCode.OK, mHost.Status(HttpUtility.HtmlDecode(include.Groups[1].Value)));
         }
 
         [Fact]
@@ -102,8 +105,8 @@ namespace SemanticSearch.Tests
         public void TreeRefinerRendersItsRefinersAndSettings()
         {
             string before = mHost.Page("k=dog");
-            Assert.Equal("owstaxIdAnimal=DEFAULT|owstaxIdPlayThing=MULTISELECT", Attribute(before, "refinersUsed"));
-            Assert.Equal("owstaxIdAnimal=Animal|owstaxIdPlayThing=Thing", Attribute(before, "refinerLabelsUsed"));
+            Assert.Equal("owstaxIdAnimal=DEFAULT|owstaxIdPlayThing=MULTISELECT|owstaxIdColor=DEFAULT", Attribute(before, "refinersUsed"));
+            Assert.Equal("owstaxIdAnimal=Animal|owstaxIdPlayThing=Thing|owstaxIdColor=Color", Attribute(before, "refinerLabelsUsed"));
 
             string after = mHost.Post("TreeRefiner", new Dictionary<string, string>
             {
@@ -122,6 +125,7 @@ namespace SemanticSearch.Tests
             Assert.Contains("termsets=\"" + Animals + "\"", before);
             Assert.Contains("termsets=\"a0000000-0000-0000-0000-0000000000b2\"", before);
             Assert.Contains("<div class=\"grasp_static_tree_propertyname\">Thing</div>", before);
+            Assert.Matches("termsets=\"a0000000-0000-0000-0000-0000000000b4\"\\s+termstores=\"a0000000-0000-0000-0000-000000000002\"", before);
 
             string after = mHost.Post("StaticTermTree", new Dictionary<string, string> { { "group", Science }, { "mTermSet", Animals }, { "mHideTerms", "on" }, { "mResultSource", "src" } });
             Assert.Single(Regex.Matches(after, "termsets=\""));

@@ -31,7 +31,7 @@ namespace SemanticSearch.MatchingTerms
         {
             get
             {
-                return this.mURL == null ? SPContext.Current.Site.ServerRelativeUrl + DEFAULT_URL_TEMPLATE : this.mURL;
+                return this.mURL == null ? SPContext.Current.Site.ServerRelativeUrl.TrimEnd('/') + DEFAULT_URL_TEMPLATE : this.mURL;
             }
 
             set
@@ -54,7 +54,7 @@ namespace SemanticSearch.MatchingTerms
                 if (this.mTermstore == null || this.mTermstore == "")
                 {
                     Microsoft.SharePoint.Taxonomy.TaxonomySession ts = new Microsoft.SharePoint.Taxonomy.TaxonomySession(SPContext.Current.Site);
-                    this.mTermstore = ts.TermStores[0].Name;
+                    this.mTermstore = ts.TermStores.Count == 0 ? "" : ts.TermStores[0].Name;
                 }
                 return this.mTermstore;
             }
@@ -299,7 +299,7 @@ namespace SemanticSearch.MatchingTerms
             output.Write(termStore + "<br /><select name=\"" + mTermstore + "\" id='grasp_matchingterms_termstore' style=\"width: 100%\">");
             if (ts.TermStores.Count == 0)
             {
-                output.Write("No termstore available!");
+                output.Write("</select>No termstore available!</div>");
             }
             else
             {

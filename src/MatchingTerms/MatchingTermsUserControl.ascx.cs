@@ -27,7 +27,7 @@ namespace SemanticSearch.MatchingTerms
                 }
                 else
                 {
-                    return SPContext.Current.Site.ServerRelativeUrl + "/_layouts/OSSSearchResults.aspx?k={{$searchTerm}}";
+                    return SPContext.Current.Site.ServerRelativeUrl.TrimEnd('/') + "/_layouts/OSSSearchResults.aspx?k={{$searchTerm}}";
                 }
             }
         }
@@ -174,19 +174,19 @@ namespace SemanticSearch.MatchingTerms
         {
             // Register our client scripts, if they haven't been registered already in the page.
 
-            if (!this.Page.ClientScript.IsClientScriptBlockRegistered("matchingterms_webpart"))
+            if (!this.Page.ClientScript.IsClientScriptIncludeRegistered("matchingterms_webpart"))
             {
                 SemsLanguage.addLanguageConstants(this.Page);
-                this.Page.ClientScript.RegisterClientScriptInclude("sems_helper", "/~/_layouts/15/SemanticSearch/Scripts/helper.js");
-                this.Page.ClientScript.RegisterClientScriptInclude("jquery211", "/~/_layouts/15/SemanticSearch/Scripts/jquery-2.1.1.min.js");
+                this.Page.ClientScript.RegisterClientScriptInclude("sems_helper", "/_layouts/15/SemanticSearch/Scripts/helper.js");
+                this.Page.ClientScript.RegisterClientScriptInclude("jquery211", "/_layouts/15/SemanticSearch/Scripts/jquery-2.1.1.min.js");
                 ScriptTools.noConflict(this.Page);
                 ScriptTools.setJQuery(this.Page, "jquery_matchingterms");
-                this.Page.ClientScript.RegisterClientScriptInclude("jquery211.url", "/~/_layouts/15/SemanticSearch/Scripts/jquery.url-2.2.1.js");
-                this.Page.ClientScript.RegisterClientScriptInclude("jquery211.json", "/~/_layouts/15/SemanticSearch/Scripts/jquery.json-2.4.min.js");
-                this.Page.ClientScript.RegisterClientScriptInclude("jquery211.qtip.min", "/~/_layouts/15/SemanticSearch/Scripts/jquery.qtip.min.js");
-                this.Page.ClientScript.RegisterClientScriptInclude("jquery-ui211.custom", "/~/_layouts/15/SemanticSearch/Scripts/dynatree/jquery-ui.custom.js");
-                this.Page.ClientScript.RegisterClientScriptInclude("term_tooltip", "/~/_layouts/15/SemanticSearch/Scripts/term_tooltip.js");
-                this.Page.ClientScript.RegisterClientScriptInclude("matchingterms_webpart", "/~/_layouts/15/SemanticSearch/Scripts/matchingterms_webpart.js");
+                this.Page.ClientScript.RegisterClientScriptInclude("jquery211.url", "/_layouts/15/SemanticSearch/Scripts/jquery.url-2.2.1.js");
+                this.Page.ClientScript.RegisterClientScriptInclude("jquery211.json", "/_layouts/15/SemanticSearch/Scripts/jquery.json-2.4.min.js");
+                this.Page.ClientScript.RegisterClientScriptInclude("jquery211.qtip.min", "/_layouts/15/SemanticSearch/Scripts/jquery.qtip.min.js");
+                this.Page.ClientScript.RegisterClientScriptInclude("jquery-ui211.custom", "/_layouts/15/SemanticSearch/Scripts/dynatree/jquery-ui.custom.js");
+                this.Page.ClientScript.RegisterClientScriptInclude("term_tooltip", "/_layouts/15/SemanticSearch/Scripts/term_tooltip.js");
+                this.Page.ClientScript.RegisterClientScriptInclude("matchingterms_webpart", "/_layouts/15/SemanticSearch/Scripts/matchingterms_webpart.js");
 
                 ScriptTools.unsetjQuery(this.Page, "jquery_matchingterms");
 

@@ -115,7 +115,7 @@ namespace SemanticSearch.TermSuggester
             output.Write("<div style=\"margin-top: 10px;\">");
             output.Write(termstoreLocalization + "<br /><select name=\"" + mTermstore + "\" id='grasp_treeview_webpart_termstore' onchange='javascript: __doPostBack();' style=\"width: 100%\">");
             if (session.TermStores.Count == 0) { // there are no available termstores
-                output.Write("No termstore available!");
+                output.Write("</select>No termstore available!</div>");
             } else {
                 //if term store id is empty or 0 set to default value
                 if (termstoreValue == null || termstoreValue.Equals(new Guid().ToString())) {

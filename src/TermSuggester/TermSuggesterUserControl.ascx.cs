@@ -81,7 +81,7 @@ namespace SemanticSearch.TermSuggester
                 }
                 else
                 {
-                    return SPContext.Current.Site.ServerRelativeUrl + "/_layouts/OSSSearchResults.aspx?k={{$searchTerm}}";
+                    return SPContext.Current.Site.ServerRelativeUrl.TrimEnd('/') + "/_layouts/OSSSearchResults.aspx?k={{$searchTerm}}";
                 }
             }
         }
@@ -128,19 +128,19 @@ namespace SemanticSearch.TermSuggester
 
         private void WebPart_ClientScript_PreRender(object sender, EventArgs e)
         {
-            if (!this.Page.ClientScript.IsClientScriptBlockRegistered("termsuggester_webpart"))
+            if (!this.Page.ClientScript.IsClientScriptIncludeRegistered("termsuggester_webpart"))
             {
                 SemsLanguage.addLanguageConstants(this.Page);
-                this.Page.ClientScript.RegisterClientScriptInclude("sems_helper", "/~/_layouts/15/SemanticSearch/Scripts/helper.js");
-                this.Page.ClientScript.RegisterClientScriptInclude("jquery211", "/~/_layouts/15/SemanticSearch/Scripts/jquery-2.1.1.min.js");
+                this.Page.ClientScript.RegisterClientScriptInclude("sems_helper", "/_layouts/15/SemanticSearch/Scripts/helper.js");
+                this.Page.ClientScript.RegisterClientScriptInclude("jquery211", "/_layouts/15/SemanticSearch/Scripts/jquery-2.1.1.min.js");
                 ScriptTools.noConflict(Page);
                 ScriptTools.setJQuery(this.Page, "jquery_termsuggester");
-                this.Page.ClientScript.RegisterClientScriptInclude("jquery211.url", "/~/_layouts/15/SemanticSearch/Scripts/jquery.url-2.2.1.js");
-                this.Page.ClientScript.RegisterClientScriptInclude("jquery211.json", "/~/_layouts/15/SemanticSearch/Scripts/jquery.json-2.4.min.js");
-                this.Page.ClientScript.RegisterClientScriptInclude("jquery211.qtip.min", "/~/_layouts/15/SemanticSearch/Scripts/jquery.qtip.min.js");
-                this.Page.ClientScript.RegisterClientScriptInclude("jquery-ui211.custom", "/~/_layouts/15/SemanticSearch/Scripts/dynatree/jquery-ui.custom.js");
-                this.Page.ClientScript.RegisterClientScriptInclude("term_tooltip", "/~/_layouts/15/SemanticSearch/Scripts/term_tooltip.js");
-                this.Page.ClientScript.RegisterClientScriptInclude("termsuggester_webpart", "/~/_layouts/15/SemanticSearch/Scripts/termsuggester_webpart.js");
+                this.Page.ClientScript.RegisterClientScriptInclude("jquery211.url", "/_layouts/15/SemanticSearch/Scripts/jquery.url-2.2.1.js");
+                this.Page.ClientScript.RegisterClientScriptInclude("jquery211.json", "/_layouts/15/SemanticSearch/Scripts/jquery.json-2.4.min.js");
+                this.Page.ClientScript.RegisterClientScriptInclude("jquery211.qtip.min", "/_layouts/15/SemanticSearch/Scripts/jquery.qtip.min.js");
+                this.Page.ClientScript.RegisterClientScriptInclude("jquery-ui211.custom", "/_layouts/15/SemanticSearch/Scripts/dynatree/jquery-ui.custom.js");
+                this.Page.ClientScript.RegisterClientScriptInclude("term_tooltip", "/_layouts/15/SemanticSearch/Scripts/term_tooltip.js");
+                this.Page.ClientScript.RegisterClientScriptInclude("termsuggester_webpart", "/_layouts/15/SemanticSearch/Scripts/termsuggester_webpart.js");
                 ScriptTools.unsetjQuery(this.Page, "jquery_termsuggester");
 
                 string spContextUrl = SPContext.Current.Site.Url;
@@ -158,7 +158,7 @@ namespace SemanticSearch.TermSuggester
             TaxonomySession session = new TaxonomySession(SPContext.Current.Site);
             TermStore t_store = session.TermStores.FirstOrDefault(x => x.Id.ToString() == TermStore);
             Term t_term;
-            if (Term == null || Term == "")
+            if (t_store == null || Term == null || Term == "")
             {
                 t_term = null;
             }

@@ -34,7 +34,7 @@ namespace SemanticSearch.RelatedTerms
         {
             get
             {
-                return mURL == null ? SPContext.Current.Site.ServerRelativeUrl + DEFAULT_URL_TEMPLATE : mURL;
+                return mURL == null ? SPContext.Current.Site.ServerRelativeUrl.TrimEnd('/') + DEFAULT_URL_TEMPLATE : mURL;
             }
             set
             {
@@ -51,7 +51,7 @@ namespace SemanticSearch.RelatedTerms
                 if (this.mTermstore == null || this.mTermstore == "")
                 {
                     TaxonomySession session = new TaxonomySession(SPContext.Current.Site);
-                    this.mTermstore = session.TermStores[0].Name;
+                    this.mTermstore = session.TermStores.Count == 0 ? "" : session.TermStores[0].Name;
                 }
                     return this.mTermstore;
             }
@@ -258,7 +258,7 @@ namespace SemanticSearch.RelatedTerms
             output.Write("<div style=\"margin-top: 10px;\">");
             output.Write(termstoreLabel + "<br /><select name=\"" + mTermstore + "\" id='grasp_RelatedTerms_termstore' style=\"width: 100%\">");
             if(session.TermStores.Count == 0)
-                output.Write("No termstore available!");
+                output.Write("</select>No termstore available!</div>");
             else
             {
                 if (termstoreValue == null || termstoreValue.Equals(Guid.Empty.ToString()))

@@ -39,7 +39,7 @@ public class RelatedTermsUserControl : UserControl
             if (WebPartControl != null)
                 return WebPartControl.URL;
             else
-                return SPContext.Current.Site.ServerRelativeUrl + "/_layouts/OSSSearchResults.aspx?k={{$termLabel}}";
+                return SPContext.Current.Site.ServerRelativeUrl.TrimEnd('/') + "/_layouts/OSSSearchResults.aspx?k={{$termLabel}}";
         }
     }
     public string Termstore
@@ -135,30 +135,30 @@ public class RelatedTermsUserControl : UserControl
 
         // the following javascript is already registered on page,
         // return.
-        if (Page.ClientScript.IsClientScriptBlockRegistered("relatedterms_webpart"))
+        if (Page.ClientScript.IsClientScriptIncludeRegistered("relatedterms_webpart"))
             return;
 
         SemsLanguage.addLanguageConstants(this.Page);
 
-        this.Page.ClientScript.RegisterClientScriptInclude("sems_helper", @"/~/_layouts/15/SemanticSearch/Scripts/helper.js");
-        this.Page.ClientScript.RegisterClientScriptInclude("jquery211", @"/~/_layouts/15/SemanticSearch/Scripts/jquery-2.1.1.min.js");
+        this.Page.ClientScript.RegisterClientScriptInclude("sems_helper", @"/_layouts/15/SemanticSearch/Scripts/helper.js");
+        this.Page.ClientScript.RegisterClientScriptInclude("jquery211", @"/_layouts/15/SemanticSearch/Scripts/jquery-2.1.1.min.js");
         
         ScriptTools.noConflict(this.Page);
         ScriptTools.setJQuery(this.Page, "jquery_relatedterms");
         
 
         
-        this.Page.ClientScript.RegisterClientScriptInclude("jquery211.url", @"/~/_layouts/15/SemanticSearch/Scripts/jquery.url-2.2.1.js");
-        this.Page.ClientScript.RegisterClientScriptInclude("jquery211.json", @"/~/_layouts/15/SemanticSearch/Scripts/jquery.json-2.4.min.js");
-        this.Page.ClientScript.RegisterClientScriptInclude("jquery211.qtip.min", @"/~/_layouts/15/SemanticSearch/Scripts/jquery.qtip.min.js");
-        this.Page.ClientScript.RegisterClientScriptInclude("jquery-ui211.custom", @"/~/_layouts/15/SemanticSearch/Scripts/dynatree/jquery-ui.custom.js");
+        this.Page.ClientScript.RegisterClientScriptInclude("jquery211.url", @"/_layouts/15/SemanticSearch/Scripts/jquery.url-2.2.1.js");
+        this.Page.ClientScript.RegisterClientScriptInclude("jquery211.json", @"/_layouts/15/SemanticSearch/Scripts/jquery.json-2.4.min.js");
+        this.Page.ClientScript.RegisterClientScriptInclude("jquery211.qtip.min", @"/_layouts/15/SemanticSearch/Scripts/jquery.qtip.min.js");
+        this.Page.ClientScript.RegisterClientScriptInclude("jquery-ui211.custom", @"/_layouts/15/SemanticSearch/Scripts/dynatree/jquery-ui.custom.js");
 
         
         
 
         // load custom script
-        this.Page.ClientScript.RegisterClientScriptInclude("term_tooltip", @"/~/_layouts/15/SemanticSearch/Scripts/term_tooltip.js");
-        this.Page.ClientScript.RegisterClientScriptInclude("relatedterms_webpart", @"/~/_layouts/15/SemanticSearch/Scripts/relatedterms_webpart.js");
+        this.Page.ClientScript.RegisterClientScriptInclude("term_tooltip", @"/_layouts/15/SemanticSearch/Scripts/term_tooltip.js");
+        this.Page.ClientScript.RegisterClientScriptInclude("relatedterms_webpart", @"/_layouts/15/SemanticSearch/Scripts/relatedterms_webpart.js");
 
         ScriptTools.unsetjQuery(this.Page, "jquery_relatedterms");
 

@@ -41,7 +41,7 @@ namespace SemanticSearch.QueryFacets
         {
            
             string outerTmpl = @"<div class=""grasp_queryfacets_outer"">
-<img src=""/~/_layouts/15/SemanticSearch/Css/Images/ajax-loader.gif"" class=""ajax_loading_indicator"" style=""display:none;""/>
+<img src=""/_layouts/15/SemanticSearch/Css/Images/ajax-loader.gif"" class=""ajax_loading_indicator"" style=""display:none;""/>
 <div class=""grasp_queryfacets"">
 <span style=""display:none;"" 
   keepFacets=""{0}""></span>
@@ -54,18 +54,18 @@ namespace SemanticSearch.QueryFacets
         }
         private void WebPart_ClientScript_PreRender(object sender, EventArgs e)
         {
-            if (!Page.ClientScript.IsClientScriptBlockRegistered("queryfacets_webpart"))
+            if (!Page.ClientScript.IsClientScriptIncludeRegistered("queryfacets_webpart"))
             {
                 SemsLanguage.addLanguageConstants(Page);
 
-                Page.ClientScript.RegisterClientScriptInclude("sems_helper", "/~/_layouts/15/SemanticSearch/Scripts/helper.js");
-                Page.ClientScript.RegisterClientScriptInclude("jquery211", "/~/_layouts/15/SemanticSearch/Scripts/jquery-2.1.1.min.js");
+                Page.ClientScript.RegisterClientScriptInclude("sems_helper", "/_layouts/15/SemanticSearch/Scripts/helper.js");
+                Page.ClientScript.RegisterClientScriptInclude("jquery211", "/_layouts/15/SemanticSearch/Scripts/jquery-2.1.1.min.js");
 
                 Grasp.ServiceLibrary.Tools.ScriptTools.noConflict(this.Page);
                 Grasp.ServiceLibrary.Tools.ScriptTools.setJQuery(this.Page, "jquery_queryfacets");
-                Page.ClientScript.RegisterClientScriptInclude("jquery211.url", "/~/_layouts/15/SemanticSearch/Scripts/jquery.url-2.2.1.js");
-                Page.ClientScript.RegisterClientScriptInclude("jquery211.json", "/~/_layouts/15/SemanticSearch/Scripts/jquery.json-2.4.min.js");
-                Page.ClientScript.RegisterClientScriptInclude("queryfacets_webpart", "/~/_layouts/15/SemanticSearch/Scripts/queryfacets_webpart.js");
+                Page.ClientScript.RegisterClientScriptInclude("jquery211.url", "/_layouts/15/SemanticSearch/Scripts/jquery.url-2.2.1.js");
+                Page.ClientScript.RegisterClientScriptInclude("jquery211.json", "/_layouts/15/SemanticSearch/Scripts/jquery.json-2.4.min.js");
+                Page.ClientScript.RegisterClientScriptInclude("queryfacets_webpart", "/_layouts/15/SemanticSearch/Scripts/queryfacets_webpart.js");
                 Grasp.ServiceLibrary.Tools.ScriptTools.unsetjQuery(this.Page, "jquery_queryfacets");
 
                 var siteUrl = SPContext.Current.Site.Url;

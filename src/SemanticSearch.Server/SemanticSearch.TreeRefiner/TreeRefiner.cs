@@ -203,7 +203,7 @@ namespace SemanticSearch.TreeRefiner
             string useDefaultConfig = "true";
             string uniqueId = Guid.NewGuid().ToString();
             string tmpl = @"<div class=""grasp_treerefiner_outer grasp_refiner_outer"">
-<img src=""/~/_layouts/15/SemanticSearch/Css/Images/ajax-loader.gif"" id=""ajax_loader_{0}"" style=""display:none;""/>
+<img src=""/_layouts/15/SemanticSearch/Css/Images/ajax-loader.gif"" id=""ajax_loader_{0}"" style=""display:none;""/>
 <div class=""grasp_tree_refiner grasp_refiner""  id=""{0}"">
 <span style=""display:none;"" 
   useDefaultConfig=""{1}"" 
@@ -247,26 +247,26 @@ namespace SemanticSearch.TreeRefiner
         }
         private void WebPart_ClientScript_PreRender(object sender, EventArgs e)
         {
-            if (!this.Page.ClientScript.IsClientScriptBlockRegistered("treerefiner_webpart"))
+            if (!this.Page.ClientScript.IsClientScriptIncludeRegistered("treerefiner_webpart"))
             {
                 SemsLanguage.addLanguageConstants(Page);
 
 
-                this.Page.ClientScript.RegisterClientScriptInclude("sems_helper", "/~/_layouts/15/SemanticSearch/Scripts/helper.js");
-                this.Page.ClientScript.RegisterClientScriptInclude("jquery211", "/~/_layouts/15/SemanticSearch/Scripts/jquery-2.1.1.min.js");
+                this.Page.ClientScript.RegisterClientScriptInclude("sems_helper", "/_layouts/15/SemanticSearch/Scripts/helper.js");
+                this.Page.ClientScript.RegisterClientScriptInclude("jquery211", "/_layouts/15/SemanticSearch/Scripts/jquery-2.1.1.min.js");
 
                 ScriptTools.noConflict(this.Page);
                 ScriptTools.setJQuery(this.Page, "jquery_treerefiner");
-                this.Page.ClientScript.RegisterClientScriptInclude("jquery211.url", "/~/_layouts/15/SemanticSearch/Scripts/jquery.url-2.2.1.js");
-                this.Page.ClientScript.RegisterClientScriptInclude("jquery211.json", "/~/_layouts/15/SemanticSearch/Scripts/jquery.json-2.4.min.js");
+                this.Page.ClientScript.RegisterClientScriptInclude("jquery211.url", "/_layouts/15/SemanticSearch/Scripts/jquery.url-2.2.1.js");
+                this.Page.ClientScript.RegisterClientScriptInclude("jquery211.json", "/_layouts/15/SemanticSearch/Scripts/jquery.json-2.4.min.js");
 
-                this.Page.ClientScript.RegisterClientScriptInclude("jquery-ui211.custom", "/~/_layouts/15/SemanticSearch/Scripts/dynatree/jquery-ui.custom.js");
-                this.Page.ClientScript.RegisterClientScriptInclude("jquery211.cookie", "/~/_layouts/15/SemanticSearch/Scripts/dynatree/jquery.cookie.js");
-                this.Page.ClientScript.RegisterClientScriptInclude("jquery211.dynatree", "/~/_layouts/15/SemanticSearch/Scripts/dynatree/jquery.dynatree.js");
+                this.Page.ClientScript.RegisterClientScriptInclude("jquery-ui211.custom", "/_layouts/15/SemanticSearch/Scripts/dynatree/jquery-ui.custom.js");
+                this.Page.ClientScript.RegisterClientScriptInclude("jquery211.cookie", "/_layouts/15/SemanticSearch/Scripts/dynatree/jquery.cookie.js");
+                this.Page.ClientScript.RegisterClientScriptInclude("jquery211.dynatree", "/_layouts/15/SemanticSearch/Scripts/dynatree/jquery.dynatree.js");
 
-                this.Page.ClientScript.RegisterClientScriptInclude("jquery211.qtip.min", "/~/_layouts/15/SemanticSearch/Scripts/jquery.qtip.min.js");
-                this.Page.ClientScript.RegisterClientScriptInclude("term_tooltip", "/~/_layouts/15/SemanticSearch/Scripts/term_tooltip.js");
-                this.Page.ClientScript.RegisterClientScriptInclude("treerefiner_webpart", "/~/_layouts/15/SemanticSearch/Scripts/treerefiner_webpart.js");
+                this.Page.ClientScript.RegisterClientScriptInclude("jquery211.qtip.min", "/_layouts/15/SemanticSearch/Scripts/jquery.qtip.min.js");
+                this.Page.ClientScript.RegisterClientScriptInclude("term_tooltip", "/_layouts/15/SemanticSearch/Scripts/term_tooltip.js");
+                this.Page.ClientScript.RegisterClientScriptInclude("treerefiner_webpart", "/_layouts/15/SemanticSearch/Scripts/treerefiner_webpart.js");
                 ScriptTools.unsetjQuery(Page, "jquery_treerefiner");
                
                 var siteUrl = SPContext.Current.Site.Url;
@@ -326,11 +326,11 @@ namespace SemanticSearch.TreeRefiner
             selectedWebPart.ResultLimit = selectedWebPart.ResultLimit > 50000 ? 50000 : selectedWebPart.ResultLimit;
             selectedWebPart.ExtraQueryConstraint = Page.Request.Form[mExtraQueryConstraint];
             selectedWebPart.ShowSelectedFacets = Page.Request.Form[mShowSelectedFacets] != null ? Page.Request.Form[mShowSelectedFacets].ToLower().Equals("on") : false;
-            selectedWebPart.ResultSource = Page.Request.Form[mResultSource];
-            selectedWebPart.Location = Page.Request.Form[mLocation];
-            selectedWebPart.SearchProxyId = Page.Request.Form[mSearchProxyId];
+            selectedWebPart.ResultSource = Page.Request.Form[mResultSource] ?? selectedWebPart.ResultSource;
+            selectedWebPart.Location = Page.Request.Form[mLocation] ?? selectedWebPart.Location;
+            selectedWebPart.SearchProxyId = Page.Request.Form[mSearchProxyId] ?? selectedWebPart.SearchProxyId;
             selectedWebPart.TermStoreId = Page.Request.Form[mTermstoreId];
-            selectedWebPart.ExpandTree = Page.Request.Form[mExpandTree] != null ? Page.Request.Form[mExpandTree].ToLower().Equals("on") : false;
+            selectedWebPart.ExpandTree = Page.Request.Form[mExpandTree] != null ? Page.Request.Form[mExpandTree].ToLower().Equals("on") : Page.Request.Form[mLocation] == null && selectedWebPart.ExpandTree;
         }
         public override void SyncChanges()
         {
@@ -384,7 +384,7 @@ namespace SemanticSearch.TreeRefiner
             output.Write(termStore + "<br /><select name=\"" + mTermstoreId + "\" id='grasp_treeview_webpart_termstoreid' onchange='javascript: __doPostBack();' style=\"width: 100%\">");
             if (taxonomysession.TermStores.Count == 0)
             {
-                output.Write("No termstore available!");
+                output.Write("</select>No termstore available!</div>");
             }
             else
             {

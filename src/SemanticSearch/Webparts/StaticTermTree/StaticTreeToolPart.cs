@@ -107,7 +107,7 @@ namespace SemanticSearch.StaticTermTree
 
             if (session.TermStores.Count == 0)
             {
-                output.Write("No termstore available!");
+                output.Write("</select>No termstore available!</div>");
             }
             else
             {

@@ -103,7 +103,7 @@ namespace SemanticSearch.TermSuggester
             }
             get
             {
-                return (this.mURLTemplate == null ? SPContext.Current.Site.ServerRelativeUrl + DEFAULT_URL_TEMPLATE : this.mURLTemplate);
+                return (this.mURLTemplate == null ? SPContext.Current.Site.ServerRelativeUrl.TrimEnd('/') + DEFAULT_URL_TEMPLATE : this.mURLTemplate);
             }
         }
         [WebPartStorage(Storage.Personal), Browsable(false), Category("Miscellaneous"), FriendlyName("ResultLimit"), Description("ResultLimit"), DefaultValue("")]

@@ -206,7 +206,7 @@ namespace SemanticSearch.StaticTermTree
                 //Create output
                 output_string += String.Format(@"<div class=""grasp_static_tree_outer grasp_refiner_outer"">
 <div class=""grasp_static_tree_propertyname"">{4}</div>
-<img src=""/~/_layouts/15/SemanticSearch/Css/Images/ajax-loader.gif"" id=""ajax_loader_{0}"" style=""display:none;""/>
+<img src=""/_layouts/15/SemanticSearch/Css/Images/ajax-loader.gif"" id=""ajax_loader_{0}"" style=""display:none;""/>
 <div class=""grasp_static_tree grasp_refiner grasp_term_tree_view_dynatree""  id=""{0}"">
 <span style=""display:none;"" 
   termsets=""{1}"" 
@@ -242,7 +242,7 @@ namespace SemanticSearch.StaticTermTree
                 }
             }
 
-            if (ts != null)
+            if (ts != null && key != null)
             {
                 termSets.Add(key, ts);
             }
@@ -270,7 +270,7 @@ namespace SemanticSearch.StaticTermTree
                         foreach (TermStore termStore in session.TermStores)
                         {
                             //only refiners leading to termsets are allowed
-                            if (!termSets.ContainsKey(tf.InternalName))
+                            if (!termSets.ContainsKey(tf.InternalName) && termStore.GetTermSet(termSetId) != null)
                             {
                                 termSets.Add(tf.InternalName, termStore.GetTermSet(termSetId));
                             }
@@ -285,7 +285,7 @@ namespace SemanticSearch.StaticTermTree
                         foreach (TermStore termStore in session.TermStores)
                         {
                             //only refiners leading to termsets are allowed
-                            if (!termSets.ContainsKey(mmddata))
+                            if (!termSets.ContainsKey(mmddata) && termStore.GetTermSet(termSetId) != null)
                             {
                                 termSets.Add(mmddata, termStore.GetTermSet(termSetId));
                             }
@@ -337,25 +337,25 @@ namespace SemanticSearch.StaticTermTree
 
         private void WebPart_ClientScript_PreRender(Object sender, EventArgs e)
         {
-            if (!Page.ClientScript.IsClientScriptBlockRegistered("statictermtree_webpart"))
+            if (!Page.ClientScript.IsClientScriptIncludeRegistered("statictermtree_webpart"))
             {
                 SemsLanguage.addLanguageConstants(this.Page);
-                Page.ClientScript.RegisterClientScriptInclude("sems_helper", "/~/_layouts/15/SemanticSearch/Scripts/helper.js");
-                Page.ClientScript.RegisterClientScriptInclude("jquery211", "/~/_layouts/15/SemanticSearch/Scripts/jquery-2.1.1.min.js");
+                Page.ClientScript.RegisterClientScriptInclude("sems_helper", "/_layouts/15/SemanticSearch/Scripts/helper.js");
+                Page.ClientScript.RegisterClientScriptInclude("jquery211", "/_layouts/15/SemanticSearch/Scripts/jquery-2.1.1.min.js");
 
                 Grasp.ServiceLibrary.Tools.ScriptTools.noConflict(this.Page);
                 Grasp.ServiceLibrary.Tools.ScriptTools.setJQuery(this.Page, "jquery_statictree");
 
                 
 
-                Page.ClientScript.RegisterClientScriptInclude("jquery211.url", "/~/_layouts/15/SemanticSearch/Scripts/jquery.url-2.2.1.js");
-                Page.ClientScript.RegisterClientScriptInclude("jquery211.json", "/~/_layouts/15/SemanticSearch/Scripts/jquery.json-2.4.min.js");
-                Page.ClientScript.RegisterClientScriptInclude("jquery-ui211.custom", "/~/_layouts/15/SemanticSearch/Scripts/dynatree/jquery-ui.custom.js");
-                Page.ClientScript.RegisterClientScriptInclude("jquery211.cookie", "/~/_layouts/15/SemanticSearch/Scripts/dynatree/jquery.cookie.js");
-                Page.ClientScript.RegisterClientScriptInclude("jquery211.dynatree", "/~/_layouts/15/SemanticSearch/Scripts/dynatree/jquery.dynatree.js");
-                Page.ClientScript.RegisterClientScriptInclude("jquery211.qtip.min", "/~/_layouts/15/SemanticSearch/Scripts/jquery.qtip.min.js");
-                Page.ClientScript.RegisterClientScriptInclude("term_tooltip", "/~/_layouts/15/SemanticSearch/Scripts/term_tooltip.js");
-                Page.ClientScript.RegisterClientScriptInclude("statictermtree_webpart", "/~/_layouts/15/SemanticSearch/Scripts/statictermtree_webpart.js");
+                Page.ClientScript.RegisterClientScriptInclude("jquery211.url", "/_layouts/15/SemanticSearch/Scripts/jquery.url-2.2.1.js");
+                Page.ClientScript.RegisterClientScriptInclude("jquery211.json", "/_layouts/15/SemanticSearch/Scripts/jquery.json-2.4.min.js");
+                Page.ClientScript.RegisterClientScriptInclude("jquery-ui211.custom", "/_layouts/15/SemanticSearch/Scripts/dynatree/jquery-ui.custom.js");
+                Page.ClientScript.RegisterClientScriptInclude("jquery211.cookie", "/_layouts/15/SemanticSearch/Scripts/dynatree/jquery.cookie.js");
+                Page.ClientScript.RegisterClientScriptInclude("jquery211.dynatree", "/_layouts/15/SemanticSearch/Scripts/dynatree/jquery.dynatree.js");
+                Page.ClientScript.RegisterClientScriptInclude("jquery211.qtip.min", "/_layouts/15/SemanticSearch/Scripts/jquery.qtip.min.js");
+                Page.ClientScript.RegisterClientScriptInclude("term_tooltip", "/_layouts/15/SemanticSearch/Scripts/term_tooltip.js");
+                Page.ClientScript.RegisterClientScriptInclude("statictermtree_webpart", "/_layouts/15/SemanticSearch/Scripts/statictermtree_webpart.js");
 
                 Grasp.ServiceLibrary.Tools.ScriptTools.unsetjQuery(this.Page, "jquery_statictree");
 
