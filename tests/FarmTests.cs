@@ -1,7 +1,4 @@
 using System.Collections.Generic;
-using System.Text.RegularExpressions;
-using System.Web;
-using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace SemanticSearch.Tests
@@ -16,18 +13,13 @@ namespace SemanticSearch.Tests
             mHost = host;
         }
 
-        private static string JsonUrl(string html, string part)
-        {
-            return (string)JObject.Parse(HttpUtility.HtmlDecode(Regex.Match(html, "id=\"" + part + "_ctl00_jsonData\"[^>]*value=\"([^\"]*)\"").Groups[1].Value))["URL"];
-        }
-
         [Fact]
         public void DefaultUrlTemplatesStartAtTheRootsSearchPage()
         {
             string html = mHost.Page("k=dog");
-            Assert.Equal("/_layouts/OSSSearchResults.aspx?k={{$searchTerm}}", JsonUrl(html, "MatchingTerms"));
-            Assert.Equal("/_layouts/OSSSearchResults.aspx?k={{$termLabel}}", JsonUrl(html, "RelatedTerms"));
-            Assert.Equal("/_layouts/OSSSearchResults.aspx?k={{$searchTerm}}", Regex.Match(html, "id=\"TermSuggester_ctl00_grasp_term_suggest_url_template\"[^>]*value=\"([^\"]*)\"").Groups[1].Value);
+            Assert.Equal("/_layouts/OSSSearchResults.aspx?k={{$searchTerm}}", (string)WebPartTests.JsonData(html, "MatchingTerms")["URL"]);
+            Assert.Equal("/_layouts/OSSSearchResults.aspx?k={{$termLabel}}", (string)WebPartTests.JsonData(html, "RelatedTerms")["URL"]);
+            Assert.Equal("/_layouts/OSSSearchResults.aspx?k={{$searchTerm}}", WebPartTests.Hidden(html, "grasp_term_suggest_url_template"));
         }
 
         [Fact]

@@ -20,12 +20,12 @@ namespace SemanticSearch.Tests
             mHost = host;
         }
 
-        private static JObject JsonData(string html, string part)
+        internal static JObject JsonData(string html, string part)
         {
             return JObject.Parse(HttpUtility.HtmlDecode(Regex.Match(html, "id=\"" + part + "_ctl00_jsonData\"[^>]*value=\"([^\"]*)\"").Groups[1].Value));
         }
 
-        private static string Hidden(string html, string name)
+        internal static string Hidden(string html, string name)
         {
             return Regex.Match(html, "id=\"TermSuggester_ctl00_" + name + "\"[^>]*value=\"([^\"]*)\"").Groups[1].Value;
         }
