@@ -19,12 +19,11 @@ mkdir -p site/bin site/Resources "$layouts/Scripts/dynatree" "$layouts/Css/Image
 cp build/bin/SemanticSearch.dll build/bin/Microsoft.SharePoint.dll build/bin/Newtonsoft.Json.dll build/bin/SemanticSearchHost.exe site/bin/
 cp stubs/SharePoint/web.config site/
 cp stubs/SharePoint/OSSSearchResults.aspx site/_layouts/
-cp src/SemanticSearch/SemanticSearch/Resources/SemanticSearchJSResources.resx site/Resources/
-cp -r src/SemanticSearch_Console/Layouts/SemanticSearch/SemanticSearchAjax.aspx src/SemanticSearch_Console/Layouts/SemanticSearch/Scripts src/SemanticSearch_Console/Layouts/SemanticSearch/Css "$layouts/"
-for part in MatchingTerms/MatchingTerms RelatedTerms/RelatedTerms/RelatedTerms TermSuggester/TermSuggester; do
-    name=$(basename "$part")
+cp src/Resources/SemanticSearchJSResources.resx site/Resources/
+cp -r src/Layouts/SemanticSearch/SemanticSearchAjax.aspx src/Layouts/SemanticSearch/Scripts src/Layouts/SemanticSearch/Css "$layouts/"
+for name in MatchingTerms RelatedTerms TermSuggester; do
     mkdir -p "site/_CONTROLTEMPLATES/15/SemanticSearch/$name"
-    cp "src/$(dirname "$part")/${name}UserControl.ascx" "site/_CONTROLTEMPLATES/15/SemanticSearch/$name/"
+    cp "src/$name/${name}UserControl.ascx" "site/_CONTROLTEMPLATES/15/SemanticSearch/$name/"
 done
 cp node_modules/jquery/dist/jquery.min.js "$layouts/Scripts/jquery-2.1.1.min.js"
 cp node_modules/jquery-json/dist/jquery.json.min.js "$layouts/Scripts/jquery.json-2.4.min.js"
