@@ -310,12 +310,12 @@ namespace SemanticSearch.StaticTermTree
                 if (renderTemplateId.Contains("Filter_MultiValue"))
                 {
 
-                    selectionTypes.Add(rc.propertyName, Grasp.ServiceLibrary.Data.SelectionType.MULTI);
+                    selectionTypes.Add(rc.propertyName, Grasp.ServiceLibrary.Data.SelectionType.MULTISELECT);
                     foundMultiple = true;
                 }
                 else
                 {
-                    selectionTypes.Add(rc.propertyName, Grasp.ServiceLibrary.Data.SelectionType.SINGLE);
+                    selectionTypes.Add(rc.propertyName, Grasp.ServiceLibrary.Data.SelectionType.DEFAULT);
                 }
             }
         }

@@ -169,12 +169,12 @@ namespace SemanticSearch.TreeRefiner
                 string template = refinementControl.renderTemplateId;
                 if (template.Contains("Filter_MultiValue"))
                 {
-                    selected.Add(refinementControl.propertyName, SelectionType.MULTIPLE);
+                    selected.Add(refinementControl.propertyName, SelectionType.MULTISELECT);
                     is_multiselect = true;
                 }
                 else
                 {
-                    selected.Add(refinementControl.propertyName, SelectionType.SINGLE);
+                    selected.Add(refinementControl.propertyName, SelectionType.DEFAULT);
                 }
             }
             string selectedFacetsValue = "";
