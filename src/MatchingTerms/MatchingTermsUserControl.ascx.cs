@@ -190,11 +190,11 @@ namespace SemanticSearch.MatchingTerms
 
                 ScriptTools.unsetjQuery(this.Page, "jquery_matchingterms");
 
-                string host = SPContext.Current.Site.Url;
+                string siteUrl = SPContext.Current.Site.Url;
 
-                CssRegistration.Register(host + "/_layouts/15/SemanticSearch/Scripts/dynatree/jquery-ui-autocomplete.css");
-                CssRegistration.Register(host + "/_layouts/15/SemanticSearch/Css/matchingterms_webpart.css");
-                CssRegistration.Register(host + "/_layouts/15/SemanticSearch/Css/jquery.qtip.min.css");
+                CssRegistration.Register(siteUrl + "/_layouts/15/SemanticSearch/Scripts/dynatree/jquery-ui-autocomplete.css");
+                CssRegistration.Register(siteUrl + "/_layouts/15/SemanticSearch/Css/matchingterms_webpart.css");
+                CssRegistration.Register(siteUrl + "/_layouts/15/SemanticSearch/Css/jquery.qtip.min.css");
                
             }
         }

@@ -142,10 +142,10 @@ namespace SemanticSearch.RelatedTerms
         }
         protected override void CreateChildControls()
         {
-            RelatedTermsUserControl obj = Page.LoadControl(_ascxPath) as RelatedTermsUserControl;
-            if (obj != null)
-                obj.WebPartControl = this;
-            Controls.Add(obj);
+            RelatedTermsUserControl control = Page.LoadControl(_ascxPath) as RelatedTermsUserControl;
+            if (control != null)
+                control.WebPartControl = this;
+            Controls.Add(control);
         }
         #region Toolpart
 

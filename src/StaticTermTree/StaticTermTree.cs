@@ -360,10 +360,10 @@ namespace SemanticSearch.StaticTermTree
                 Grasp.ServiceLibrary.Tools.ScriptTools.unsetjQuery(this.Page, "jquery_statictree");
 
                 //Css
-                String _spPageContextInfoWebAbsoluteUrl = SPContext.Current.Site.Url;
-                CssRegistration.Register(_spPageContextInfoWebAbsoluteUrl + @"/_layouts/15/SemanticSearch/Css/statictermtree_webpart.css");
-                CssRegistration.Register(_spPageContextInfoWebAbsoluteUrl + @"/_layouts/15/SemanticSearch/Css/jquery.qtip.min.css");
-                CssRegistration.Register(_spPageContextInfoWebAbsoluteUrl + @"/_layouts/15/SemanticSearch/Scripts/dynatree/jquery-ui-autocomplete.css");
+                String siteUrl = SPContext.Current.Site.Url;
+                CssRegistration.Register(siteUrl + @"/_layouts/15/SemanticSearch/Css/statictermtree_webpart.css");
+                CssRegistration.Register(siteUrl + @"/_layouts/15/SemanticSearch/Css/jquery.qtip.min.css");
+                CssRegistration.Register(siteUrl + @"/_layouts/15/SemanticSearch/Scripts/dynatree/jquery-ui-autocomplete.css");
             }
         }
 

@@ -22,7 +22,7 @@ namespace SemanticSearch.StaticTermTree
         private string mAggregateResultCount;
         private string mExpandTree;
 
-        private void TermTreeViewToolPart_Init(object sender, EventArgs e)
+        private void StaticTreeToolPart_Init(object sender, EventArgs e)
         {
             mTermstore = this.UniqueID + "termstore";
             mGroup = this.UniqueID + "group";
@@ -39,7 +39,7 @@ namespace SemanticSearch.StaticTermTree
         public StaticTreeToolPart()
         {
             this.Title = "StaticTree Webpart settings";
-            this.Init += new EventHandler(TermTreeViewToolPart_Init);
+            this.Init += new EventHandler(StaticTreeToolPart_Init);
         }
         public override void ApplyChanges()
         {

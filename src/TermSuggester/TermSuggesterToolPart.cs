@@ -22,7 +22,7 @@ namespace SemanticSearch.TermSuggester
         String mURLTemplate;
         String mShowOnlyUsedTerms;
 
-        private void TermTreeViewToolPart_Init(object sender, EventArgs e)
+        private void TermSuggesterToolPart_Init(object sender, EventArgs e)
         {
             mTermstore = UniqueID + "termstore";
             mGroup = UniqueID + "group";
@@ -36,7 +36,7 @@ namespace SemanticSearch.TermSuggester
         public TermSuggesterToolPart()
         {
             this.Title = "TermSuggester Webpart settings";
-            this.Init += new EventHandler(TermTreeViewToolPart_Init);
+            this.Init += new EventHandler(TermSuggesterToolPart_Init);
         }
 
 

@@ -225,7 +225,7 @@ namespace SemanticSearch.TreeRefiner
 </div>";
             string myWidthValue = this.Width;
 
-            string output2 = String.Format(
+            string html = String.Format(
                 tmpl,
                 uniqueId,
                 useDefaultConfig,
@@ -242,8 +242,8 @@ namespace SemanticSearch.TreeRefiner
                 SecurityElement.Escape(mSearchProxyId),
                 SecurityElement.Escape(mTermstoreId),
                 mExpandTree);
-            ltrl.Text = output2;
-            output.Write(output2);
+            ltrl.Text = html;
+            output.Write(html);
         }
         private void WebPart_ClientScript_PreRender(object sender, EventArgs e)
         {
@@ -299,7 +299,7 @@ namespace SemanticSearch.TreeRefiner
         private string mLocation;
         private string mSearchProxyId;
         private string mExpandTree;
-        private void TermTreeViewToolPart_Init(Object sender, EventArgs e)
+        private void TreeRefinerToolPart_Init(Object sender, EventArgs e)
         {
             mTermstoreId = this.UniqueID + "mTermstoreId";
             mResultLimit = this.UniqueID + "mResultLimit";
@@ -314,7 +314,7 @@ namespace SemanticSearch.TreeRefiner
         public TreeRefinerToolPart()
         {
             this.Title = "TreeRefiner Webpart settings";
-            this.Init += new EventHandler(TermTreeViewToolPart_Init);
+            this.Init += new EventHandler(TreeRefinerToolPart_Init);
         }
 
         public override void ApplyChanges()

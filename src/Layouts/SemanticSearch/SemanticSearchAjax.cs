@@ -908,7 +908,7 @@ namespace SemanticSearch.Layouts
                 Dictionary<string, Dictionary<string, FacetNode>> nodes = refinementResult.getFacetTerms(new TaxonomySession(SPContext.Current.Site), selectionTypes.Keys.ToArray<string>());
                 
 
-                String[] lstge = nodes.Keys.Select(
+                String[] refinerDivs = nodes.Keys.Select(
                     x =>
                     {
                         String internalName = nodes[x].First().Value.MetadataPropertyInternal;
@@ -989,7 +989,7 @@ namespace SemanticSearch.Layouts
                     "expandtree = \"{12}\"\r\n" +
                     "extraQueryConstraints=\"{3}\"\r\n" +
                     "showSelectedFacets=\"{13}\">{0}</span>{2}{1}</div>";
-                String div_refiners = String.Join("", lstge);
+                String div_refiners = String.Join("", refinerDivs);
 
                 String resultString = String.Format(str_template, sw.ToString(), div_refiners, dynatree_node_list, SecurityElement.Escape(extraQueryConstraints),
                     SecurityElement.Escape(numOfResults), SecurityElement.Escape(accuracyIndex), SecurityElement.Escape(refinersUsed), SecurityElement.Escape(webpartWidth), SecurityElement.Escape(refinerLabelsUsed),
