@@ -27,7 +27,7 @@ namespace SemanticSearch.MatchingTerms
                 }
                 else
                 {
-                    return SPContext.Current.Site.ServerRelativeUrl.TrimEnd('/') + "/_layouts/OSSSearchResults.aspx?k={{$searchTerm}}";
+                    return SPContext.Current.Site.ServerRelativeUrl.TrimEnd('/') + MatchingTerms.DEFAULT_URL_TEMPLATE;
                 }
             }
         }

@@ -39,7 +39,7 @@ public class RelatedTermsUserControl : UserControl
             if (WebPartControl != null)
                 return WebPartControl.URL;
             else
-                return SPContext.Current.Site.ServerRelativeUrl.TrimEnd('/') + "/_layouts/OSSSearchResults.aspx?k={{$termLabel}}";
+                return SPContext.Current.Site.ServerRelativeUrl.TrimEnd('/') + RelatedTerms.DEFAULT_URL_TEMPLATE;
         }
     }
     public string Termstore
@@ -89,7 +89,7 @@ public class RelatedTermsUserControl : UserControl
         {
             if (WebPartControl != null)
                 return WebPartControl.ResultLimit;
-            return 20;
+            return RelatedTerms.DEFAULT_RESULT_LIMIT;
         }
     }
     public bool ShowInputField

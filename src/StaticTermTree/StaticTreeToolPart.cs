@@ -51,7 +51,7 @@ namespace SemanticSearch.StaticTermTree
             webpart.ShowResultCount = this.Page.Request.Form[mShowResultCount] != null && this.Page.Request.Form[mShowResultCount].ToLower().Equals("on") ? true : false;
             int resultLimit;
             bool success = Int32.TryParse(this.Page.Request.Form[mResultLimit], out resultLimit);
-            webpart.ResultLimit = success ? resultLimit : 200;
+            webpart.ResultLimit = success ? resultLimit : StaticTermTree.DEFAULT_RESULT_LIMIT;
             webpart.ResultLimit = webpart.ResultLimit > 50000 ? 50000 : webpart.ResultLimit;
             webpart.ExtraQueryConstraint = this.Page.Request.Form[mExtraQueryConstraint];
             webpart.ResultSource = this.Page.Request.Form[mResultSource];

@@ -53,7 +53,7 @@ namespace SemanticSearch.TermSuggester
             part.URLTemplate = this.Page.Request.Form[mURLTemplate];
             int resultLimit;
             bool success = int.TryParse(this.Page.Request.Form[mResultLimit], out resultLimit);
-            part.ResultLimit = success ? resultLimit : 20;
+            part.ResultLimit = success ? resultLimit : TermSuggester.DEFAULT_RESULT_LIMIT;
             part.ShowOnlyUsedTerms = this.Page.Request.Form[mShowOnlyUsedTerms] != null &&  this.Page.Request.Form[mShowOnlyUsedTerms].ToLower().Equals("on");
             part.TermViewControl.updateParameters();
 

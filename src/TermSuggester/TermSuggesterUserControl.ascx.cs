@@ -69,7 +69,7 @@ namespace SemanticSearch.TermSuggester
                 }
                 else
                 {
-                    return 20;
+                    return TermSuggester.DEFAULT_RESULT_LIMIT;
                 }
             }
         }
@@ -81,7 +81,7 @@ namespace SemanticSearch.TermSuggester
                 }
                 else
                 {
-                    return SPContext.Current.Site.ServerRelativeUrl.TrimEnd('/') + "/_layouts/OSSSearchResults.aspx?k={{$searchTerm}}";
+                    return SPContext.Current.Site.ServerRelativeUrl.TrimEnd('/') + TermSuggester.DEFAULT_URL_TEMPLATE;
                 }
             }
         }
