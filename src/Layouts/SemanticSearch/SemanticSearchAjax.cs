@@ -71,7 +71,7 @@ namespace SemanticSearch.Layouts
                     if (termsetId == Guid.Empty.ToString())
                     {
                         // search only in selected group
-                        Group group = termStore.Groups.FirstOrDefault(x => ((TaxonomyItem)x).Id.ToString() == groupId);
+                        Group group = termStore.Groups.FirstOrDefault(x => x.Id.ToString() == groupId);
                         results = GraspTermStore.GetTermsAndSynonyms(group, text, limit, new SpecialCharsTokenizer(), showOnlyUsedTerms);
 
                     }
@@ -637,12 +637,12 @@ namespace SemanticSearch.Layouts
                     termStore = session.TermStores[0];
                 }
 
-                Group group = termStore.Groups.FirstOrDefault(x => ((TaxonomyItem)x).Id.ToString() == groupId);
+                Group group = termStore.Groups.FirstOrDefault(x => x.Id.ToString() == groupId);
                 List<Term> terms = new List<Term>();
 
                 if (group != null)
                 {
-                    TermSet termSet = group.TermSets.FirstOrDefault(x => ((TaxonomyItem)x).Id.ToString() == termSetId);
+                    TermSet termSet = group.TermSets.FirstOrDefault(x => x.Id.ToString() == termSetId);
                     if (termSet != null)
                     {
                         if (term == "")
@@ -1047,7 +1047,7 @@ namespace SemanticSearch.Layouts
                     if (TermSet == Guid.Empty.ToString())
                     {
                         //No termset selcted but a group => search only in selected group
-                        Group selected_group = selected_termstore.Groups.FirstOrDefault(x => ((TaxonomyItem)x).Id.ToString() == Group);
+                        Group selected_group = selected_termstore.Groups.FirstOrDefault(x => x.Id.ToString() == Group);
                         results = GraspTermStore.GetTermsAndSynonyms(selected_group, searchTerm, ResultLimit, new SpecialCharsTokenizer(), ShowOnlyUsedTerms);
                     }
                     else
@@ -1055,8 +1055,8 @@ namespace SemanticSearch.Layouts
                         if (Term != "")
                         {
                             //Term Set and a Term has been selected => search only below the selected Term
-                            Group selected_group = selected_termstore.Groups.FirstOrDefault(x => ((TaxonomyItem)x).Id.ToString() == Group);
-                            TermSet selected_termset = selected_group.TermSets.FirstOrDefault(x => ((TaxonomyItem)x).Id.ToString() == TermSet);
+                            Group selected_group = selected_termstore.Groups.FirstOrDefault(x => x.Id.ToString() == Group);
+                            TermSet selected_termset = selected_group.TermSets.FirstOrDefault(x => x.Id.ToString() == TermSet);
                             Term selected_term = selected_termset.GetTerms(Term, false).FirstOrDefault();
 
                             if (selected_term != null)
@@ -1066,8 +1066,8 @@ namespace SemanticSearch.Layouts
                         }
                         else
                         {
-                            Group selected_group = selected_termstore.Groups.FirstOrDefault(x => ((TaxonomyItem)x).Id.ToString() == Group);
-                            TermSet selected_termset = selected_group.TermSets.FirstOrDefault(x => ((TaxonomyItem)x).Id.ToString() == TermSet);
+                            Group selected_group = selected_termstore.Groups.FirstOrDefault(x => x.Id.ToString() == Group);
+                            TermSet selected_termset = selected_group.TermSets.FirstOrDefault(x => x.Id.ToString() == TermSet);
                             results = GraspTermStore.GetTermsAndSynonyms(selected_termset, searchTerm, ResultLimit, new SpecialCharsTokenizer(), ShowOnlyUsedTerms);
                         }
                     }
@@ -1365,7 +1365,7 @@ namespace SemanticSearch.Layouts
                     {
                         //No termset selcted but a group => search only in selected group
 
-                        Group selected_group = selected_termstore.Groups.FirstOrDefault(x => ((TaxonomyItem)x).Id.ToString() == Group);
+                        Group selected_group = selected_termstore.Groups.FirstOrDefault(x => x.Id.ToString() == Group);
                         matchingTerms = GraspTermStore.GetTerms(selected_group, substring, SPContext.Current.Web.Language, false, ResultLimit, tokenizer);
                     }
                     else
@@ -1374,8 +1374,8 @@ namespace SemanticSearch.Layouts
                         {
                             //Terms Set and a Term has been selected => search only below the selected Term
 
-                            Group selected_group = selected_termstore.Groups.FirstOrDefault(x => ((TaxonomyItem)x).Id.ToString() == Group);
-                            TermSet selected_termset = selected_group.TermSets.FirstOrDefault(x => ((TaxonomyItem)x).Id.ToString() == TermSet);
+                            Group selected_group = selected_termstore.Groups.FirstOrDefault(x => x.Id.ToString() == Group);
+                            TermSet selected_termset = selected_group.TermSets.FirstOrDefault(x => x.Id.ToString() == TermSet);
                             Term selected_term = selected_termset.GetTerms(Term, false).FirstOrDefault();
 
                             if (selected_term != null)
@@ -1385,8 +1385,8 @@ namespace SemanticSearch.Layouts
                         }
                         else
                         {
-                            Group selected_group = selected_termstore.Groups.FirstOrDefault(x => ((TaxonomyItem)x).Id.ToString() == Group);
-                            TermSet selected_termset = selected_group.TermSets.FirstOrDefault(x => ((TaxonomyItem)x).Id.ToString() == TermSet);
+                            Group selected_group = selected_termstore.Groups.FirstOrDefault(x => x.Id.ToString() == Group);
+                            TermSet selected_termset = selected_group.TermSets.FirstOrDefault(x => x.Id.ToString() == TermSet);
 
                             matchingTerms = GraspTermStore.GetTerms(selected_termset, substring, SPContext.Current.Web.Language, false, ResultLimit, tokenizer);
                         }
