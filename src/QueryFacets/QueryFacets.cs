@@ -47,10 +47,9 @@ namespace SemanticSearch.QueryFacets
   keepFacets=""{0}""></span>
 </div>
 </div>";
-            string output2 = String.Format(
+            output.Write(String.Format(
                 outerTmpl,
-                mKeepFacets);
-            output.Write(output2);
+                mKeepFacets));
         }
         private void WebPart_ClientScript_PreRender(object sender, EventArgs e)
         {

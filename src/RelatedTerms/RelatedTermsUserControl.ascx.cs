@@ -165,8 +165,7 @@ public class RelatedTermsUserControl : UserControl
        
 
         // load custom style
-        String siteURL;
-		siteURL = SPContext.Current.Site.Url;
+        String siteURL = SPContext.Current.Site.Url;
         Microsoft.SharePoint.WebControls.CssRegistration.Register(siteURL + "/_layouts/15/SemanticSearch/Scripts/dynatree/jquery-ui-autocomplete.css");
         Microsoft.SharePoint.WebControls.CssRegistration.Register(siteURL + "/_layouts/15/SemanticSearch/Css/relatedterms_webpart.css");
 

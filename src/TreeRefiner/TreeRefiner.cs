@@ -181,10 +181,9 @@ namespace SemanticSearch.TreeRefiner
             bool is_first = true;
             foreach (string facetname in selected.Keys)
             {
-                string key = facetname;
                 if (!is_first)
                     selectedFacetsValue += "|";
-                selectedFacetsValue += key + "=" + selected[key];
+                selectedFacetsValue += facetname + "=" + selected[facetname];
                 is_first = false;
             }
 
@@ -192,10 +191,9 @@ namespace SemanticSearch.TreeRefiner
             is_first = true;
             foreach (string facetname in displayNameMapping.Keys)
             {
-                string key = facetname;
                 if (!is_first)
                     refinerDisplayNamesString += "|";
-                refinerDisplayNamesString += key + "=" + displayNameMapping[key];
+                refinerDisplayNamesString += facetname + "=" + displayNameMapping[facetname];
                 is_first = false;
             }
 
@@ -223,8 +221,6 @@ namespace SemanticSearch.TreeRefiner
   </span>
 </div>
 </div>";
-            string myWidthValue = this.Width;
-
             string html = String.Format(
                 tmpl,
                 uniqueId,
@@ -233,7 +229,7 @@ namespace SemanticSearch.TreeRefiner
                 0,
                 SecurityElement.Escape(selectedFacetsValue),
                 is_multiselect,
-                SecurityElement.Escape(myWidthValue),
+                SecurityElement.Escape(this.Width),
                 SecurityElement.Escape(refinerDisplayNamesString),
                 SecurityElement.Escape(UserTools.replaceQueryVariables(mExtraQueryConstraint)),
                 mShowSelectedFacets,

@@ -483,11 +483,8 @@ namespace SemanticSearch.Layouts
                         });
                     }
 
-                    string returnString = JsonConvert.SerializeObject(jsonResults.ToArray());
-
-                    
                     //only process the first one
-                    return returnString;
+                    return JsonConvert.SerializeObject(jsonResults.ToArray());
                 }
                 return null;
             }
@@ -606,8 +603,7 @@ namespace SemanticSearch.Layouts
                     System.Diagnostics.Debug.WriteLine("  GUID:"+oneKey+ " freq:" + nodes[oneKey].Count + " docids:" + nodes[oneKey].printDocumentIDs);
                 }
 
-                string returnString = JsonConvert.SerializeObject(jsonResults.ToArray());            
-                return returnString;
+                return JsonConvert.SerializeObject(jsonResults.ToArray());
                 
             }
             catch (Exception ex)
@@ -1140,8 +1136,7 @@ namespace SemanticSearch.Layouts
                             sb.Append(", ");
                         }
 
-                        String innerAltLabel = altLabel;
-                        innerAltLabel = Regex.Replace(innerAltLabel, pattern, "<span class=\"grasp_matchingterms_highlight\">$1</span>", RegexOptions.IgnoreCase);
+                        String innerAltLabel = Regex.Replace(altLabel, pattern, "<span class=\"grasp_matchingterms_highlight\">$1</span>", RegexOptions.IgnoreCase);
 
                         sb.Append(String.Format("<a class=\"altlabel\" href=\"{0}\">{1}</a>", Microsoft.SharePoint.Utilities.SPEncode.HtmlEncode(altURL), innerAltLabel));
                         i++;
@@ -1399,20 +1394,17 @@ namespace SemanticSearch.Layouts
                 //find related terms for each matching term
                 foreach (Term matchTerm in matchingTerms)
                 {
-                    Term curTerm = matchTerm;
-                    if (!tmpDict.ContainsKey(curTerm))
+                    if (!tmpDict.ContainsKey(matchTerm))
                     {
-                        List<Term> related;
-                        related = new List<Term>();
-                        tmpDict.Add(curTerm, related);
+                        tmpDict.Add(matchTerm, new List<Term>());
                     }
 
                     String[] relatedGuid = TermTools.getRelatedGUIDs(matchTerm);
                     foreach (string one in relatedGuid)
                     {
-                        Term curRelatedTerm = curTerm.TermStore.GetTerm(new Guid(one));
+                        Term curRelatedTerm = matchTerm.TermStore.GetTerm(new Guid(one));
                         if (curRelatedTerm != null)
-                            tmpDict[curTerm].Add(curRelatedTerm);
+                            tmpDict[matchTerm].Add(curRelatedTerm);
                     }
                 }
 
@@ -1442,8 +1434,7 @@ namespace SemanticSearch.Layouts
             List<Term> allrelevantTerms = new List<Term>();
             foreach (Term term in results.Keys)
             {
-                Term cur = term;
-                foreach (Term related in results[cur])
+                foreach (Term related in results[term])
                 {
                     allrelevantTerms.Add(related);
                 }
@@ -1462,17 +1453,14 @@ namespace SemanticSearch.Layouts
 
             foreach (Term term in distinctRelatedTermsSorted)
             {
-                Term cur = term;
                 sb.Append("<li>");
-                printTerm(sb, cur, substring, URL);
+                printTerm(sb, term, substring, URL);
                 sb.Append("</li>");
             }
             sb.Append("</ul>");
             sb.Append("</div>");
 
-            string result_string = sb.ToString();
-
-            return result_string;
+            return sb.ToString();
         }
 
         private static void printTerm(StringBuilder sb, Term relatedTerm, string substring, string URL)
@@ -1529,8 +1517,7 @@ namespace SemanticSearch.Layouts
                     {
                         sb.Append(", ");
                     }
-                    String innerAltLabel = name.Value;
-                    innerAltLabel = Regex.Replace(innerAltLabel, pattern, "<span class=\"grasp_relatedterms_highlight\">$1</span>", RegexOptions.IgnoreCase);
+                    String innerAltLabel = Regex.Replace(name.Value, pattern, "<span class=\"grasp_relatedterms_highlight\">$1</span>", RegexOptions.IgnoreCase);
 
                     sb.Append(String.Format("<a class=\"altlabel\" href=\"{0}\">{1}</a>", Microsoft.SharePoint.Utilities.SPEncode.HtmlEncode(altURL), innerAltLabel));
                     i++;
