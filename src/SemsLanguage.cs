@@ -4,7 +4,6 @@ using System.Linq;
 using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint;
 using System.Web.UI;
-using System.Collections.Generic;
 
 
 namespace SemanticSearch

@@ -297,8 +297,6 @@ namespace SemanticSearch.StaticTermTree
 
         private void readSelectedProperties(Dictionary<String, Grasp.ServiceLibrary.Data.SelectionType> selectionTypes, Dictionary<String, String> displayOverrides)
         {
-            bool foundMultiple = false;
-
             RefinementControl[] rcs = this.SelectedRefinementControls;
 
             foreach (RefinementControl rc in rcs)
@@ -311,7 +309,6 @@ namespace SemanticSearch.StaticTermTree
                 {
 
                     selectionTypes.Add(rc.propertyName, Grasp.ServiceLibrary.Data.SelectionType.MULTISELECT);
-                    foundMultiple = true;
                 }
                 else
                 {

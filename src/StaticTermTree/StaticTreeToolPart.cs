@@ -47,16 +47,16 @@ namespace SemanticSearch.StaticTermTree
             webpart.TermStore = this.Page.Request.Form[mTermstore];
             webpart.Group = this.Page.Request.Form[mGroup];
             webpart.Termset = this.Page.Request.Form[mTermSet];
-            webpart.HideTerms = this.Page.Request.Form[mHideTerms] != null && this.Page.Request.Form[mHideTerms].ToLower().Equals("on") ? true : false;
-            webpart.ShowResultCount = this.Page.Request.Form[mShowResultCount] != null && this.Page.Request.Form[mShowResultCount].ToLower().Equals("on") ? true : false;
+            webpart.HideTerms = this.Page.Request.Form[mHideTerms] != null && this.Page.Request.Form[mHideTerms].ToLower().Equals("on");
+            webpart.ShowResultCount = this.Page.Request.Form[mShowResultCount] != null && this.Page.Request.Form[mShowResultCount].ToLower().Equals("on");
             int resultLimit;
             bool success = Int32.TryParse(this.Page.Request.Form[mResultLimit], out resultLimit);
             webpart.ResultLimit = success ? resultLimit : StaticTermTree.DEFAULT_RESULT_LIMIT;
             webpart.ResultLimit = webpart.ResultLimit > 50000 ? 50000 : webpart.ResultLimit;
             webpart.ExtraQueryConstraint = this.Page.Request.Form[mExtraQueryConstraint];
             webpart.ResultSource = this.Page.Request.Form[mResultSource];
-            webpart.AggregateResultCount = this.Page.Request.Form[mAggregateResultCount] != null && this.Page.Request.Form[mAggregateResultCount].ToLower().Equals("on") ? true : false;
-            webpart.ExpandTree = this.Page.Request.Form[mExpandTree] != null && this.Page.Request.Form[mExpandTree].ToLower().Equals("on") ? true : false;
+            webpart.AggregateResultCount = this.Page.Request.Form[mAggregateResultCount] != null && this.Page.Request.Form[mAggregateResultCount].ToLower().Equals("on");
+            webpart.ExpandTree = this.Page.Request.Form[mExpandTree] != null && this.Page.Request.Form[mExpandTree].ToLower().Equals("on");
         }
 
         public override void SyncChanges()

@@ -177,7 +177,7 @@ namespace SemanticSearch.TermSuggester
                 string readonlyOutput = groupValue == allLocalization ? "disabled=\"true\"" : "";
                 //Term
                 output.Write("<div style=\"margin-top: 10px;\">");
-                output.Write(String.Format("{0}<br /><{1} type='text' name=\"{2}\" id='grasp_treeview_webpart_term' value=\"{3}\" style=\"width: 100%\" {4}/>", termLocalization, "input", mTerm, SPEncode.HtmlEncode(termValue), readonlyOutput));
+                output.Write(String.Format("{0}<br /><input type='text' name=\"{1}\" id='grasp_treeview_webpart_term' value=\"{2}\" style=\"width: 100%\" {3}/>", termLocalization, mTerm, SPEncode.HtmlEncode(termValue), readonlyOutput));
                 output.Write("</div>");
 
                 //ResultLimit
